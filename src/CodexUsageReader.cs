@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 
 namespace UsageGlance
@@ -33,7 +34,8 @@ namespace UsageGlance
         // reset_at is Unix seconds; a window without one has not started yet.
         private static DateTime? ResetAt(Dictionary<string, object> window)
         {
-            return UsageRequest.Value(window, "reset_at") == null ? (DateTime?)null : DateTimeOffset.FromUnixTimeSeconds((long)UsageRequest.Number(window, "reset_at")).LocalDateTime;
+            var value = UsageRequest.Value(window, "reset_at");
+            return value == null ? (DateTime?)null : DateTimeOffset.FromUnixTimeSeconds(Convert.ToInt64(value, CultureInfo.InvariantCulture)).LocalDateTime;
         }
     }
 }
