@@ -286,14 +286,16 @@ namespace UsageGlance
             _refreshing = true;
             _refreshButton.IsEnabled = false;
             _refreshSpin.BeginAnimation(RotateTransform.AngleProperty, new DoubleAnimation(0, 360, TimeSpan.FromSeconds(0.9)) { RepeatBehavior = RepeatBehavior.Forever });
+            var started = DateTime.Now;
             try
             {
                 await Task.WhenAll(
                     RefreshPanelAsync(_codex, CodexUsageReader.Read, manual),
                     RefreshPanelAsync(_claude, ClaudeUsageReader.Read, manual));
                 // The "Updated" time moves only when at least one provider produced a live
-                // reading.
-                if (_codex.Live || _claude.Live) _lastRefresh = DateTime.Now;
+                // reading in this refresh. A panel still live from an earlier or saved reading
+                // does not count.
+                if (_codex.LastReading >= started || _claude.LastReading >= started) _lastRefresh = DateTime.Now;
                 UpdateCountdowns();
                 ScheduleScaleUpdate();
             }
@@ -315,13 +317,16 @@ namespace UsageGlance
             // A panel already showing a live reading keeps its "Live" status during the check.
             // Only a panel without one shows "Connecting".
             if (!panel.Live) SetStatus(panel, "Connecting", _amber);
+            // The next check is timed from the start of this one, so a slow reader does not push
+            // it past the next minute tick.
+            var started = DateTime.Now;
             try
             {
                 // The reader runs on the thread pool. The await resumes on the dispatcher thread,
                 // so the UI updates that follow are on the UI thread.
                 var reading = await Task.Run(reader);
                 panel.Backoff = TimeSpan.Zero;
-                panel.NextCheck = DateTime.Now + panel.Interval;
+                panel.NextCheck = started + panel.Interval;
                 panel.LastReading = DateTime.Now;
                 ApplyLiveReading(panel, reading, true);
             }
@@ -349,7 +354,7 @@ namespace UsageGlance
                 else
                 {
                     // Other failures retry at the panel's normal interval and never escalate.
-                    panel.NextCheck = DateTime.Now + panel.Interval;
+                    panel.NextCheck = started + panel.Interval;
                     SetDisconnected(panel, actual.Message);
                 }
             }
