@@ -92,7 +92,7 @@ namespace UsageGlance.Stubs
                 : new Dictionary<string, object>
                 {
                     { "plan_type", account.Plan },
-                    { "rate_limit", new Dictionary<string, object> { { "primary_window", CodexWindow(account.ShortUsed, account.ShortResetsAt, 18000, now) }, { "secondary_window", CodexWindow(account.WeeklyUsed, account.WeeklyResetsAt, 604800, now) } } }
+                    { "rate_limit", new Dictionary<string, object> { { "primary_window", CodexWindow(account.ShortUsed, account.ShortResetsAt, now) }, { "secondary_window", CodexWindow(account.WeeklyUsed, account.WeeklyResetsAt, now) } } }
                 };
             var bytes = System.Text.Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(body));
             response.ContentType = "application/json";
@@ -107,12 +107,11 @@ namespace UsageGlance.Stubs
             return reset > now ? reset : (DateTime?)null;
         }
 
-        private static Dictionary<string, object> CodexWindow(double used, string resetsAt, int windowSeconds, DateTime now)
+        private static Dictionary<string, object> CodexWindow(double used, string resetsAt, DateTime now)
         {
             var reset = ResetTime(resetsAt, now);
-            var window = new Dictionary<string, object> { { "used_percent", reset.HasValue ? used : 0 }, { "limit_window_seconds", windowSeconds } };
+            var window = new Dictionary<string, object> { { "used_percent", reset.HasValue ? used : 0 } };
             if (!reset.HasValue) return window;
-            window["reset_after_seconds"] = (long)(reset.Value - now).TotalSeconds;
             window["reset_at"] = (long)(reset.Value - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
             return window;
         }
