@@ -107,7 +107,7 @@ namespace UsageGlance
                 ShortProgress = Find<ProgressBar>(prefix + "ShortProgress"), ShortResetLabel = Find<TextBlock>(prefix + "ShortResetLabel"), WeeklyPercent = Find<TextBlock>(prefix + "WeeklyPercent"),
                 WeeklyProgress = Find<ProgressBar>(prefix + "WeeklyProgress"), WeeklyResetLabel = Find<TextBlock>(prefix + "WeeklyResetLabel")
             };
-            var logo = Find<Shape>(prefix + "Logo"); logo.Fill = panel.Accent;
+            Find<Shape>(prefix + "Logo").Fill = panel.Accent;
             return panel;
         }
 
