@@ -43,8 +43,7 @@ namespace UsageGlance.Tests
         public void CodexReadsTheAccountsUsageWithLocalResetTimes()
         {
             WriteCodexSignIn("codex-token");
-            Func<UsageReading> reader = CodexUsageReader.Read;
-            var reading = reader();
+            var reading = CodexUsageReader.Read();
             Assert.Equal(37.6, reading.ShortUsed);
             Assert.Equal(12, reading.WeeklyUsed);
             Assert.Equal("plus", reading.Account);
